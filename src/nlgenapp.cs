@@ -1,0 +1,13 @@
+using System;
+
+namespace nlgen
+{
+    class nlgenapp
+    {
+        static void Main(String[] args)
+        {
+            nlgen nlgen = new nlgen();
+            nlgen.GenerateNamelistFiles(args);
+        }
+    }
+}
