@@ -265,7 +265,7 @@ namespace nlgen
             while (!sr.EndOfStream)
             {
                 String line = sr.ReadLine();
-                Regex regex = new Regex(@"(?<file>[a-zA-Z0-9_.-]+).o:| {4}(?<segment>[a-zA-Z0-9_]*) *Offs = (?<offset>[0-9a-fA-F]{6})   Size = [0-9a-fA-F]{6}");
+                Regex regex = new Regex(@"(?<file>[a-zA-Z0-9_.-]+).o:| {4}(?<segment>[a-zA-Z0-9_]*) *Offs *= *(?<offset>[0-9a-fA-F]{6}) +Size *= *[0-9a-fA-F]{6}");
 
                 int fileGroupNum = regex.GroupNumberFromName("file");
                 int segmentGroupNum = regex.GroupNumberFromName("segment");
