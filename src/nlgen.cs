@@ -286,11 +286,11 @@ namespace nlgen
 
                     if (segmentGroup.Success && offsetGroup.Success && m_lstFiles.ContainsKey(fileName))
                     {
-                        int temp = 0;
+                        int offset = 0;
                         
-                        if (int.TryParse(offsetGroup.Value, NumberStyles.HexNumber, null, out temp))
+                        if (int.TryParse(offsetGroup.Value, NumberStyles.HexNumber, null, out offset))
                         {
-                            m_lstFiles[fileName].addSegmentOffset(segmentGroup.Value, temp);
+                            m_lstFiles[fileName].addSegmentOffset(segmentGroup.Value, offset);
                         }
                     }
                 }
